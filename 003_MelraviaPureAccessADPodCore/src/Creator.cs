@@ -5,7 +5,8 @@ using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Service.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Service.PureAccess;
 using Melravia.PureAccess.ADPod.Service.Translation;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Util.Security;
 
 namespace Melravia.PureAccess.ADPod.Core

@@ -122,11 +122,8 @@ namespace Melravia.PureAccess.ADPod.Core
         {
             //create the container
             this.creator = new Creator();
-            this.activeDirectoryFacade = this.creator.Create<IActiveDirectoryFacade>();
-            this.pureAccessFacade = this.creator.Create<IPureAccessFacade>();
             
             this.localConfigManager = this.creator.Create<ILocalConfigDao>();
-            this.pollManager = this.creator.Create<IPureAccessPollManager>();
           
             if (!this.IsLocalConfigValid())
             {
@@ -134,6 +131,11 @@ namespace Melravia.PureAccess.ADPod.Core
                 this.Stop();
                 return;
             }
+
+            // Built after the check, since building the Pure Access facade signs in.
+            this.activeDirectoryFacade = this.creator.Create<IActiveDirectoryFacade>();
+            this.pureAccessFacade = this.creator.Create<IPureAccessFacade>();
+            this.pollManager = this.creator.Create<IPureAccessPollManager>();
 
             LogUtil.Debug("Local configuration: VALID");
 

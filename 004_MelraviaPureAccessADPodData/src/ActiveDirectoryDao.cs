@@ -130,10 +130,8 @@ namespace Melravia.PureAccess.ADPod.Data
 
             try
             {
-                using ( results = searcher.FindAll () )
-                {
-                    return results;
-                }
+                // Handed on undisposed: the caller enumerates it after this returns.
+                return searcher.FindAll ();
             }
             catch ( Exception e )
             {

@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using JsonSerializer = RestSharp.Serializers.JsonSerializer;
+using JsonSerializer = RestSharp.Serialization.Json.JsonSerializer;
 
 namespace Melravia.PureAccess.ADPod.Service.PureAccess
 {
@@ -53,7 +53,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var tenantData = pureAccessDao.GetTenant();
 
-            var deserializer = new RestSharp.Deserializers.JsonDeserializer();
+            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             var tenant = deserializer.Deserialize<Entity.PureAccess.Tenant>(tenantData);
 
@@ -64,7 +64,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var adConfigData = pureAccessDao.GetADConfiguration(tenantId);
 
-            var deserializer = new RestSharp.Deserializers.JsonDeserializer();
+            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             ADConfiguration adConfiguration;
 
@@ -197,7 +197,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var mappingData = pureAccessDao.GetFieldMapping(tenantId);
 
-            var deserializer = new RestSharp.Deserializers.JsonDeserializer();
+            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             // The mapping arrives with arrays as quoted, escaped strings. Unquoting "[...]" and
             // removing every backslash turns it back into plain JSON, which also strips any real
@@ -212,7 +212,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var mappingData = pureAccessDao.GetFieldMapping(tenantId);
 
-            var deserializer = new RestSharp.Deserializers.JsonDeserializer();
+            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]").Replace("\\", ""));
 
