@@ -68,8 +68,9 @@ namespace PureAccessServer
         {
             HttpListenerRequest request = context.Request;
             string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-            JObject json = body.TrimStart().StartsWith("{") ? JObject.Parse(body) : new JObject();
-            NameValueCollection form = body.TrimStart().StartsWith("{") ? new NameValueCollection() : HttpUtility.ParseQueryString(body);
+            bool isJson = body.TrimStart().StartsWith("{");
+            JObject json = isJson ? JObject.Parse(body) : new JObject();
+            NameValueCollection form = isJson ? new NameValueCollection() : HttpUtility.ParseQueryString(body);
             Func<string, string> parameter = key => (string)json[key] ?? form[key] ?? request.QueryString[key];
 
             int status = 200;

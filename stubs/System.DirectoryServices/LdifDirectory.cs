@@ -62,9 +62,10 @@ namespace System.DirectoryServices
 
         public static IEnumerable<DirectoryObject> Search(List<DirectoryObject> objects, string filter)
         {
+            filter = filter.Trim();
             int position = 0;
-            Func<DirectoryObject, bool> match = ParseFilter(filter.Trim(), ref position, objects);
-            if (position != filter.Trim().Length)
+            Func<DirectoryObject, bool> match = ParseFilter(filter, ref position, objects);
+            if (position != filter.Length)
             {
                 throw new ArgumentException("The search filter is invalid: " + filter);
             }

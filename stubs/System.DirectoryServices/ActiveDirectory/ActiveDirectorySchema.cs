@@ -81,8 +81,13 @@ namespace System.DirectoryServices.ActiveDirectory
                 {
                     continue;
                 }
-                names.AddRange(PropertyAttributes.SelectMany(a => current.Values(a).Cast<string>())
-                    .Where(n => !names.Contains(n, StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
+                foreach (string name in PropertyAttributes.SelectMany(a => current.Values(a).Cast<string>()))
+                {
+                    if (!names.Contains(name, StringComparer.OrdinalIgnoreCase))
+                    {
+                        names.Add(name);
+                    }
+                }
                 foreach (string parent in ParentAttributes.SelectMany(a => current.Values(a).Cast<string>()))
                 {
                     pending.Enqueue(LdifDirectory.FindClass(objects, parent, false));
