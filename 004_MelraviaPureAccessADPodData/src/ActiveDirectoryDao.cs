@@ -226,10 +226,8 @@ namespace Melravia.PureAccess.ADPod.Data
 
                 searcher.Filter = "(&(objectCategory=user)(memberOf=" + EscapeFilterValue ( dn ) + "))";
 
-                using ( results = searcher.FindAll () )
-                {
-                    return results;
-                }
+                // Handed on undisposed: the caller enumerates it after this returns.
+                return searcher.FindAll ();
             }
             catch ( Exception e )
             {

@@ -43,6 +43,8 @@ namespace System.DirectoryServices
     internal static class LdifDirectory
     {
         private const string InChainRule = "1.2.840.113556.1.4.1941";
+        private const string BitAndRule = "1.2.840.113556.1.4.803";
+        private const string BitOrRule = "1.2.840.113556.1.4.804";
 
         /// <summary>
         /// Reads the directory and checks the account, found by userPrincipalName or
@@ -186,22 +188,49 @@ namespace System.DirectoryServices
             }
             string attribute = item.Substring(0, equals);
             string value = item.Substring(equals + 1);
+            char kind = attribute[attribute.Length - 1];
+            if (kind == '>' || kind == '<' || kind == '~')
+            {
+                // >= and <= order, and ~= matches as equality.
+                attribute = attribute.Substring(0, attribute.Length - 1);
+            }
 
             if (attribute.EndsWith(":"))
             {
-                // Extensible match: only the in-chain rule, which follows the attribute's DNs
-                // through the objects they name, as nested groups are followed.
+                // Extensible match: the in-chain rule, which follows the attribute's DNs through
+                // the objects they name, as nested groups are followed, and the bitwise AND and
+                // OR rules, which test an integer value's bits.
                 string[] parts = attribute.Split(':');
-                if (parts.Length != 3 || parts[1] != InChainRule)
+                if (parts.Length != 3 || (parts[1] != InChainRule && parts[1] != BitAndRule && parts[1] != BitOrRule))
                 {
                     throw new ArgumentException("The matching rule is not supported: " + item);
                 }
                 string target = Encoding.UTF8.GetString(Unescape(value));
-                return o => InChain(o, parts[0], target, objects);
+                if (parts[1] == InChainRule)
+                {
+                    return o => InChain(o, parts[0], target, objects);
+                }
+                long bits = long.Parse(target);
+                return o => o.Values(parts[0]).OfType<string>().Any(v =>
+                {
+                    long number;
+                    return long.TryParse(v, out number) && (parts[1] == BitAndRule ? (number & bits) == bits : (number & bits) != 0);
+                });
+            }
+            if (kind == '>' || kind == '<')
+            {
+                string bound = Encoding.UTF8.GetString(Unescape(value));
+                return o => o.Values(attribute).OfType<string>().Any(v => kind == '>' ? Compare(v, bound) >= 0 : Compare(v, bound) <= 0);
             }
             if (value == "*")
             {
                 return o => o.Values(attribute).Count > 0;
+            }
+            if (value.Contains("*"))
+            {
+                // Substring match: an escaped star is \2a, so each star here is a wildcard.
+                string[] pieces = value.Split('*').Select(p => Encoding.UTF8.GetString(Unescape(p))).ToArray();
+                return o => o.Values(attribute).OfType<string>().Any(v => HasPieces(v, pieces));
             }
 
             byte[] wanted = Unescape(value);
@@ -213,6 +242,44 @@ namespace System.DirectoryServices
                 text = schemaClass == null ? text : schemaClass.First("defaultObjectCategory");
             }
             return o => o.Values(attribute).Any(v => v is byte[] ? ((byte[])v).SequenceEqual(wanted) : Same((string)v, text));
+        }
+
+        /// <summary>
+        /// Compares as integers where both values are, as uSNChanged is, else as text.
+        /// </summary>
+        private static int Compare(string first, string second)
+        {
+            long firstNumber, secondNumber;
+            return long.TryParse(first, out firstNumber) && long.TryParse(second, out secondNumber)
+                ? firstNumber.CompareTo(secondNumber)
+                : string.Compare(first, second, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Whether the text starts with the first piece, ends with the last and holds the ones
+        /// between in order, without regard to case.
+        /// </summary>
+        private static bool HasPieces(string text, string[] pieces)
+        {
+            string first = pieces[0];
+            string last = pieces[pieces.Length - 1];
+            if (text.Length < first.Length + last.Length || !text.StartsWith(first, StringComparison.OrdinalIgnoreCase) ||
+                !text.EndsWith(last, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            int position = first.Length;
+            int end = text.Length - last.Length;
+            for (int i = 1; i < pieces.Length - 1; i++)
+            {
+                int found = text.IndexOf(pieces[i], position, end - position, StringComparison.OrdinalIgnoreCase);
+                if (found < 0)
+                {
+                    return false;
+                }
+                position = found + pieces[i].Length;
+            }
+            return true;
         }
 
         private static bool InChain(DirectoryObject start, string attribute, string target, List<DirectoryObject> objects)

@@ -1,7 +1,9 @@
+using System.DirectoryServices;
 using System.Linq;
 using Melravia.PureAccess.ADPod.Core;
 using Melravia.PureAccess.ADPod.Core.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Core.PureAccess;
+using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Xunit;
 
@@ -40,15 +42,17 @@ namespace ADPod.Tests
             {
                 var activeDirectory = standIns.Create<IActiveDirectoryFacade>();
 
-                var chen = activeDirectory.ExecuteLDAPQuery("(&(objectCategory=user)(sn=chen))");
+                var found = activeDirectory.ExecuteLDAPQuery("(&(sn=*a*)(uSNChanged<=1104)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))");
                 var everyone = activeDirectory.GetAllUsersForFullSync();
                 var direct = activeDirectory.GetUsersFromGroup(StandIns.StaffGuid, false);
                 var nested = activeDirectory.GetUsersFromGroup(StandIns.StaffGuid, true);
+                var fromDao = standIns.Create<IActiveDirectoryDao>().GetUsersFromGroup(StandIns.StaffGuid).Cast<SearchResult>();
 
-                Assert.Equal("cchen", chen.Single().Properties["sAMAccountName"][0]);
+                Assert.Equal(new[] { "aarcher", "ddiaz" }, found.Select(u => u.Properties["sAMAccountName"][0]));
                 Assert.Equal(6, everyone.Count);
                 Assert.Equal(new[] { "Alice Archer", "Bob Baker", "Dan Diaz" }, direct.Select(u => u.BaseUser.Properties["cn"][0]));
                 Assert.Equal(new[] { "Alice Archer", "Bob Baker", "Carol Chen", "Dan Diaz" }, nested.Select(u => u.BaseUser.Properties["cn"][0]));
+                Assert.Equal(new[] { "Alice Archer", "Bob Baker", "Dan Diaz" }, fromDao.Select(u => u.Properties["cn"][0]));
             }
         }
 
