@@ -194,6 +194,8 @@ namespace System.DirectoryServices
                 // >= and <= order, and ~= matches as equality.
                 attribute = attribute.Substring(0, attribute.Length - 1);
             }
+            byte[] wanted = Unescape(value);
+            string text = Encoding.UTF8.GetString(wanted);
 
             if (attribute.EndsWith(":"))
             {
@@ -205,12 +207,11 @@ namespace System.DirectoryServices
                 {
                     throw new ArgumentException("The matching rule is not supported: " + item);
                 }
-                string target = Encoding.UTF8.GetString(Unescape(value));
                 if (parts[1] == InChainRule)
                 {
-                    return o => InChain(o, parts[0], target, objects);
+                    return o => InChain(o, parts[0], text, objects);
                 }
-                long bits = long.Parse(target);
+                long bits = long.Parse(text);
                 return o => o.Values(parts[0]).OfType<string>().Any(v =>
                 {
                     long number;
@@ -219,8 +220,7 @@ namespace System.DirectoryServices
             }
             if (kind == '>' || kind == '<')
             {
-                string bound = Encoding.UTF8.GetString(Unescape(value));
-                return o => o.Values(attribute).OfType<string>().Any(v => kind == '>' ? Compare(v, bound) >= 0 : Compare(v, bound) <= 0);
+                return o => o.Values(attribute).OfType<string>().Any(v => kind == '>' ? Compare(v, text) >= 0 : Compare(v, text) <= 0);
             }
             if (value == "*")
             {
@@ -232,9 +232,6 @@ namespace System.DirectoryServices
                 string[] pieces = value.Split('*').Select(p => Encoding.UTF8.GetString(Unescape(p))).ToArray();
                 return o => o.Values(attribute).OfType<string>().Any(v => HasPieces(v, pieces));
             }
-
-            byte[] wanted = Unescape(value);
-            string text = Encoding.UTF8.GetString(wanted);
             if (Same(attribute, "objectCategory") && !text.Contains("="))
             {
                 // A class name stands for its defaultObjectCategory, as in Active Directory.
