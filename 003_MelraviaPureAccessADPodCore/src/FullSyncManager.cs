@@ -67,14 +67,13 @@ namespace Melravia.PureAccess.ADPod.Core
         }
 
         /// <summary>
-        /// Returns true only for a list that exists and is empty; a null mapping or null list makes
-        /// the null-conditional chain yield null, which is not equal to 0, so it returns false.
+        /// Returns true for a null mapping, a null list or an empty list.
         /// </summary>
         private bool IsGroupMappingEmpty()
         {
             try
             {
-                return GroupMapping?.AdGroupMapping?.Count == 0;
+                return (GroupMapping?.AdGroupMapping?.Count ?? 0) == 0;
             }
             catch (Exception ex)
             {
@@ -100,9 +99,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                // Only the inner exception is logged, which is null when the thrown exception has
-                // none.
-                LogUtil.Error("Failed to Build UsersAndGroups", ex.InnerException);
+                LogUtil.Error("Failed to Build UsersAndGroups", ex);
             }
             return usersAndGroups;
         }
@@ -147,7 +144,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                LogUtil.Error("Couldn't Process Groups For Users", ex.InnerException);
+                LogUtil.Error("Couldn't Process Groups For Users", ex);
             }
             finally
             {
@@ -209,7 +206,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                LogUtil.Error("Couldn't Complete Full Sync", ex.InnerException);
+                LogUtil.Error("Couldn't Complete Full Sync", ex);
             }
             finally
             {

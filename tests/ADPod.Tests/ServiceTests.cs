@@ -95,7 +95,7 @@ namespace ADPod.Tests
         {
             using (var standIns = new StandIns((pureAccess, activeDirectory) => activeDirectory.SetAttributeValue("searchSubGroupsForUsers", searchSubGroups)))
             {
-                var fullSync = RunFullSync(standIns, mapping => { });
+                var fullSync = RunFullSync(standIns, sync => { });
 
                 var users = standIns.Server.Users.Cast<JObject>().ToList();
                 var alice = users.Single(u => (string)u["firstName"] == "Alice");
@@ -116,19 +116,28 @@ namespace ADPod.Tests
             }
         }
 
-        [Fact]
-        public void Full_sync_is_skipped_when_last_name_is_not_mapped()
+        [Theory]
+        [InlineData(true, "Last Name Mapped: False")]
+        [InlineData(false, "Required for the Initial Full Sync are Missing")]
+        public void Full_sync_is_skipped_when_last_name_or_the_group_list_is_missing(bool lastNameMissing, string message)
         {
             using (var standIns = new StandIns())
             {
-                RunFullSync(standIns, mapping => mapping.adFieldMapping.RemoveAll(m => m.PAField == "lastName"));
+                var fullSync = RunFullSync(standIns, sync =>
+                {
+                    if (lastNameMissing)
+                        sync.UserFieldMappings.adFieldMapping.RemoveAll(m => m.PAField == "lastName");
+                    else
+                        sync.GroupMapping.AdGroupMapping = null;
+                });
 
-                Assert.Contains("Last Name Mapped: False", StandIns.Logged);
+                Assert.Contains(message, StandIns.Logged);
                 Assert.Empty(standIns.Server.Users);
+                Assert.True(fullSync.NextRunTime < DateTime.Now);
             }
         }
 
-        private static IFullSyncManager RunFullSync(StandIns standIns, Action<Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping> changeMapping)
+        private static IFullSyncManager RunFullSync(StandIns standIns, Action<IFullSyncManager> changeMapping)
         {
             var pureAccess = standIns.Create<IPureAccessFacade>();
             var fullSync = standIns.Create<IFullSyncManager>();
@@ -136,7 +145,7 @@ namespace ADPod.Tests
             fullSync.NextRunTime = DateTime.Now.AddSeconds(-1);
             fullSync.UserFieldMappings = pureAccess.GetFieldMapping();
             fullSync.GroupMapping = pureAccess.GetGroupMapping();
-            changeMapping(fullSync.UserFieldMappings);
+            changeMapping(fullSync);
             fullSync.RunInitial();
             return fullSync;
         }
