@@ -1,6 +1,7 @@
 using System.IO;
 using System.Configuration;
 using System.Reflection;
+using System.Security.Cryptography;
 using Melravia.PureAccess.ADPod.Entity;
 using Util.Security;
 
@@ -22,6 +23,7 @@ namespace Melravia.PureAccess.ADPod.Data
 
         public LocalConfigDao ()
         {
+            this.Security = new Security ( new RijndaelManaged () );
             this.LocalConfig = new LocalConfigEntity ();
             this.InitializeConfig ();
         }

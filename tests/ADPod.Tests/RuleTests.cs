@@ -48,6 +48,7 @@ namespace ADPod.Tests
                 Assert.Equal("CN=Users,DC=localhost", reloaded.PartialSyncRoot);
                 Assert.Equal("pa-secret!", reloaded.PAPassword);
                 Assert.Equal("ad-secret!", reloaded.ADPassword);
+                Assert.Equal("pa-secret!", new LocalConfigDao().LocalConfig.PAPassword);
                 Assert.DoesNotContain("secret!", File.ReadAllText(StandIns.ConfigPath));
             }
         }
