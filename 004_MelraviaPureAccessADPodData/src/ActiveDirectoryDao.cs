@@ -68,14 +68,15 @@ namespace Melravia.PureAccess.ADPod.Data
             try
             {
                 DirectoryContext schemaConnection = this.CreateDirectoryContext ();
-                ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema ( schemaConnection );
+                using ( ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema ( schemaConnection ) )
                 // The class is looked up by its schema name, which is why it is "User" and not the
                 // objectCategory value.
-                ActiveDirectorySchemaClass schemaClass = schema.FindClass ( "User" );
-
-                foreach ( ActiveDirectorySchemaProperty schemaProperty in schemaClass.GetAllProperties () )
+                using ( ActiveDirectorySchemaClass schemaClass = schema.FindClass ( "User" ) )
                 {
-                    results.Add ( schemaProperty.Name );
+                    foreach ( ActiveDirectorySchemaProperty schemaProperty in schemaClass.GetAllProperties () )
+                    {
+                        results.Add ( schemaProperty.Name );
+                    }
                 }
             }
             catch ( Exception e )
@@ -199,12 +200,13 @@ namespace Melravia.PureAccess.ADPod.Data
 
             DirectoryContext schemaConnection = new DirectoryContext ( DirectoryContextType.DirectoryServer , addresses [ 0 ] + port , 
                 this.localConfigDao.LocalConfig.ADUsername , this.localConfigDao.LocalConfig.ADPassword );
-            ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema ( schemaConnection );
-            ActiveDirectorySchemaClass schemaClass = schema.FindClass ( "Group" );
+            using ( ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema ( schemaConnection ) )
+            using ( ActiveDirectorySchemaClass schemaClass = schema.FindClass ( "Group" ) )
+            {
+                ReadOnlyActiveDirectorySchemaPropertyCollection groupSchemaProperties = schemaClass.GetAllProperties ();
 
-            ReadOnlyActiveDirectorySchemaPropertyCollection groupSchemaProperties = schemaClass.GetAllProperties ();
-
-            return groupSchemaProperties;
+                return groupSchemaProperties;
+            }
         }
 
 

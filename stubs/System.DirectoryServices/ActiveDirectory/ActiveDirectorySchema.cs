@@ -23,7 +23,7 @@ namespace System.DirectoryServices.ActiveDirectory
         }
     }
 
-    public class ActiveDirectorySchema
+    public class ActiveDirectorySchema : IDisposable
     {
         private readonly List<DirectoryObject> objects;
 
@@ -49,9 +49,16 @@ namespace System.DirectoryServices.ActiveDirectory
             }
             return new ActiveDirectorySchemaClass(schemaClass, objects);
         }
+
+        /// <summary>
+        /// The schema is read from the file whole, so no connection stays open to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ActiveDirectorySchemaClass
+    public class ActiveDirectorySchemaClass : IDisposable
     {
         private static readonly string[] PropertyAttributes = { "mustContain", "systemMustContain", "mayContain", "systemMayContain" };
         private static readonly string[] ParentAttributes = { "subClassOf", "auxiliaryClass", "systemAuxiliaryClass" };
@@ -94,6 +101,10 @@ namespace System.DirectoryServices.ActiveDirectory
                 }
             }
             return new ReadOnlyActiveDirectorySchemaPropertyCollection(names.Select(n => new ActiveDirectorySchemaProperty(n)));
+        }
+
+        public void Dispose()
+        {
         }
     }
 
