@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using JsonSerializer = RestSharp.Serialization.Json.JsonSerializer;
 
 namespace Melravia.PureAccess.ADPod.Service.PureAccess
@@ -200,9 +201,8 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
             var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             // The mapping arrives with arrays as quoted, escaped strings. Unquoting "[...]" and
-            // removing every backslash turns it back into plain JSON, which also strips any real
-            // backslash in a value.
-            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]").Replace("\\", ""));
+            // undoing each backslash escape turns it back into plain JSON.
+            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(Regex.Replace(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]"), @"\\(.)", "$1"));
 
 
             return mapping;
@@ -214,7 +214,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
 
             var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
-            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]").Replace("\\", ""));
+            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(Regex.Replace(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]"), @"\\(.)", "$1"));
 
 
             return mapping;
@@ -225,7 +225,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var mappingData = pureAccessDao.GetGroupMapping(tenantId);
 
-            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADGroupMapping>(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]").Replace("\\", ""));
+            var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADGroupMapping>(Regex.Replace(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]"), @"\\(.)", "$1"));
 
             return mapping;
         }
