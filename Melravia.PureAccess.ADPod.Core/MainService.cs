@@ -27,7 +27,7 @@ namespace Melravia.PureAccess.ADPod.Core
         /// seconds after start.
         /// </summary>
         private const int SLEEPYTIME = 15000;
-        private const int DEFAULT_FULL_SYNC_INTERVAL = 24; // Default is once a day
+        internal const int DEFAULT_FULL_SYNC_INTERVAL = 24; // Default is once a day
 
         public MainService()
         {

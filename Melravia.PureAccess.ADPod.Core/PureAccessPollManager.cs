@@ -5,7 +5,6 @@ using Melravia.PureAccess.ADPod.Core.PureAccess;
 using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using static System.String;
 
 namespace Melravia.PureAccess.ADPod.Core
 {
@@ -66,7 +65,7 @@ namespace Melravia.PureAccess.ADPod.Core
                                     ? pollResult.Configuration.PollInterval : 5;
 
                 localConfigManager.LocalConfig.SynchInterval = pollResult.Configuration.SynchInterval > 0
-                                    ? pollResult.Configuration.SynchInterval : 24;
+                                    ? pollResult.Configuration.SynchInterval : MainService.DEFAULT_FULL_SYNC_INTERVAL;
             }           
 
             // Callers read Configuration without a null check, so a null configuration from the
@@ -82,7 +81,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 return;
             }
 
-            if (result.FieldMappings != null && result.FieldMappings != null && result.FieldMappings.adFieldMapping != null)
+            if (result.FieldMappings != null && result.FieldMappings.adFieldMapping != null)
             {
                 LogUtil.Debug("Field Mappings:");
                 // Entries with a null PAField or ADField are skipped so that building the log line
@@ -98,7 +97,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 LogUtil.Debug("Field Mappings from Pure Access are null");
             }
 
-            if (result.GroupMappings != null && result.GroupMappings != null && result.GroupMappings.AdGroupMapping != null)
+            if (result.GroupMappings != null && result.GroupMappings.AdGroupMapping != null)
             {
                 LogUtil.Debug("Group Mappings:");
                 result.GroupMappings.AdGroupMapping.ForEach(mapping =>
