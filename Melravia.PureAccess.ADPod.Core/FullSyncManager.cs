@@ -118,8 +118,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 // list with whatever groups were added before the failure.
                 foreach (Entity.PureAccess.ADGroupMapping.GroupMapping group in GroupMapping.AdGroupMapping)
                 {
-                        IList<SynchUser> localList;
-                    localList = activeDirectoryFacade.GetUsersFromGroup(group.ADGroupGUID,
+                    IList<SynchUser> localList = activeDirectoryFacade.GetUsersFromGroup(group.ADGroupGUID,
                         localConfigManager.LocalConfig.SearchSubGroupsForUsers);
 
                     if (localList == null)
@@ -189,8 +188,7 @@ namespace Melravia.PureAccess.ADPod.Core
                     if (DateTime.Now <= NextRunTime)
                         return;
                     LogUtil.Debug("Running Full Sync");
-                    IList<Entity.ActiveDirectory.SynchUser> buildUsersAndGroup = BuildUsersAndGroup();
-                    usersAndGroups = BuildListWithProcessedGroups(buildUsersAndGroup);
+                    usersAndGroups = BuildListWithProcessedGroups(BuildUsersAndGroup());
                     // Throws when BuildUsersAndGroup returned null; the catch logs it and the next
                     // run is not scheduled.
                     if (usersAndGroups.Count > 0)

@@ -102,8 +102,6 @@ namespace Melravia.PureAccess.ADPod.Core
             //full sync will determine if we should run the full sync, if so
             //it will run it, it the time does not match it will not do a full sync
             fullSyncManager.RunInitial();
-
-            fullSyncManager = null;
         }
 
         public void StartInThread()
