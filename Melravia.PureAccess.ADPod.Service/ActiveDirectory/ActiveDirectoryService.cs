@@ -94,24 +94,24 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                 // Provide alternate Get_All_Groups search using a PrincipalSearchResult to deal with unicode groups
                 if (!usePrincipalContext)
                 {
-                    var return0 = activeDirectoryDao.GetAllGroups();
+                    var searchResults = activeDirectoryDao.GetAllGroups();
 
                     // If resultSet is null or exception from dao, return error message
-                    if (return0 == null)
+                    if (searchResults == null)
                     {
                         return new ADGroupsResult { Message = "activeDirectoryDao.GetAllGroups() returned null", Success = false };
                     }
-                    if (return0.Count > 0)
+                    if (searchResults.Count > 0)
                     {
-                        LogUtil.Info("Get_All_Groups returned " + return0.Count + " results");
+                        LogUtil.Info("Get_All_Groups returned " + searchResults.Count + " results");
                     }
 
-                    adGroups = groupTranslator.Translate(return0);
+                    adGroups = groupTranslator.Translate(searchResults);
                 }
                 else // otherwise use principal based search
                 {
-                    var return0 = activeDirectoryDao.GetAllGroupsUsingPrincipal();
-                    adGroups = groupTranslator.Translate(return0);
+                    var principals = activeDirectoryDao.GetAllGroupsUsingPrincipal();
+                    adGroups = groupTranslator.Translate(principals);
                 }
 
                 result = new ADGroupsResult { Success = true, Groups = adGroups };
@@ -188,13 +188,11 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
             {
                 // Each changed entry is fetched again as a full user by DN. Entries that no longer
                 // resolve are dropped.
-                SearchResult result2;
+                SearchResult user = GetUserByDistinguishedName(entry.DistinguishedName);
 
-                result2 = GetUserByDistinguishedName(entry.DistinguishedName);
-
-                if (result2 != null)
+                if (user != null)
                 {
-                    result.ChangedUsersList.Add(result2);
+                    result.ChangedUsersList.Add(user);
                 }
             }
 
@@ -220,7 +218,6 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                     result.Add(item.Name);
                 }
             }
-            attributes = null;
             return result;
 
 
@@ -284,12 +281,12 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
 
             foreach (var group in groupMapping.AdGroupMapping)
             {
-                LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups_ADGroupMapping.GroupMapping is " + (@group == null ? "null" : "not null"));
+                LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups_ADGroupMapping.GroupMapping is " + (group == null ? "null" : "not null"));
                 var isGuidValueNull = group.ADGroupGUID == null ? "true" : "false";
                 LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID is " + isGuidValueNull);
                 if (group.ADGroupGUID != null)
                 {
-                    LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID=" + group.ADGroupGUID.ToString());
+                    LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID=" + group.ADGroupGUID);
                 }
                 else
                 {
