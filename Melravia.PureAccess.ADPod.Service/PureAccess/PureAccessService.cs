@@ -74,8 +74,8 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
             if (adConfigData.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 //If we did not find a config, create a default one
-                var fourOhFour = pureAccessDao.UpdateConfig();
-                adConfiguration = deserializer.Deserialize<ADConfiguration>(fourOhFour);
+                var defaultConfigData = pureAccessDao.UpdateConfig();
+                adConfiguration = deserializer.Deserialize<ADConfiguration>(defaultConfigData);
                 if (adConfiguration == null) { throw new Exception("AD Configuration not found for tenant."); }
             }
             else
@@ -94,8 +94,8 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var userList = MappingTranslationService.TranslateUsers(users, mapping);
             var jsonSerializer = new JsonSerializer();
-            var pactListString = jsonSerializer.Serialize(userList);
-            var response = pureAccessDao.SendUsersPartialSync(pactListString, tenantId);
+            var userListJson = jsonSerializer.Serialize(userList);
+            var response = pureAccessDao.SendUsersPartialSync(userListJson, tenantId);
 
             return response;
         }
@@ -198,8 +198,6 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         {
             var mappingData = pureAccessDao.GetFieldMapping(tenantId);
 
-            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
-
             // The mapping arrives with arrays as quoted, escaped strings. Unquoting "[...]" and
             // undoing each backslash escape turns it back into plain JSON.
             var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(Regex.Replace(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]"), @"\\(.)", "$1"));
@@ -211,8 +209,6 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         public Entity.PureAccess.ADFieldMapping GetFieldMappingTest(long tenantId)
         {
             var mappingData = pureAccessDao.GetFieldMapping(tenantId);
-
-            var deserializer = new RestSharp.Serialization.Json.JsonDeserializer();
 
             var mapping = JsonConvert.DeserializeObject<Entity.PureAccess.ADFieldMapping>(Regex.Replace(mappingData.Content.Replace("\"[", "[").Replace("]\"", "]"), @"\\(.)", "$1"));
 
