@@ -35,7 +35,7 @@ namespace Melravia.PureAccess.ADPod.Service.Translation
                     {
                         if (user.BaseUser.Properties.Contains(mapEntry.ADField))
                         {
-                            if (user.BaseUser.Properties.Contains(mapEntry.ADField) && user.BaseUser.Properties[mapEntry.ADField].Count > 0)
+                            if (user.BaseUser.Properties[mapEntry.ADField].Count > 0)
                             {
                                 // Two map entries with the same PAField throw here, and that user
                                 // is dropped by the outer catch.
@@ -93,7 +93,7 @@ namespace Melravia.PureAccess.ADPod.Service.Translation
                                 userDictionary.Add("adGUID", adGuid);
                                 if (isUserDisabled)
                                 {
-                                    Melravia.PureAccess.ADPod.Common.LogUtil.Info("user " + adGuid + " is disabled");
+                                    LogUtil.Info("user " + adGuid + " is disabled");
                                 }
                             }
                             else
