@@ -104,7 +104,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 using ( DirectorySearcher searcher = this.CreateSearcher () )
                 {
                     searcher.Filter = string.IsNullOrEmpty ( this.localConfigDao.LocalConfig.ADAllGroupsQuery )
-                        ? "(&(objectCategory=group))"
+                        ? Constants.ActiveDirectory.SearchFilters.AllGroups
                         : this.localConfigDao.LocalConfig.ADAllGroupsQuery;
 
                     results = searcher.FindAll ();
@@ -172,7 +172,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 // Without a PartialSyncRoot, the search starts at the domain root derived from
                 // ADDomain.
                 var searchRequest = new SearchRequest(string.IsNullOrEmpty(localConfigDao.LocalConfig.PartialSyncRoot) ? BuildBaseDn(localConfigDao.LocalConfig.ADDomain) : localConfigDao.LocalConfig.PartialSyncRoot,
-                    "(objectClass=person)",
+                    Constants.ActiveDirectory.SearchFilters.AllUsers,
                     System.DirectoryServices.Protocols.SearchScope.Subtree,
                     attributesToReturn);
 
