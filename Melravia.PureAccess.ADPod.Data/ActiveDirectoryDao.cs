@@ -124,8 +124,6 @@ namespace Melravia.PureAccess.ADPod.Data
 
         public PrincipalSearchResult<Principal> GetAllGroupsUsingPrincipal ()
         {
-            PrincipalSearchResult<Principal> results = null;
-            
             GroupPrincipal group = new GroupPrincipal ( this.CreatePrincipalContext () );
             PrincipalSearcher searcher = new PrincipalSearcher ( group );
 
@@ -143,7 +141,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 this.Close ();
             }
 
-            return results;
+            return null;
         }
 
 
@@ -203,9 +201,7 @@ namespace Melravia.PureAccess.ADPod.Data
             using ( ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema ( schemaConnection ) )
             using ( ActiveDirectorySchemaClass schemaClass = schema.FindClass ( "Group" ) )
             {
-                ReadOnlyActiveDirectorySchemaPropertyCollection groupSchemaProperties = schemaClass.GetAllProperties ();
-
-                return groupSchemaProperties;
+                return schemaClass.GetAllProperties ();
             }
         }
 
@@ -217,7 +213,6 @@ namespace Melravia.PureAccess.ADPod.Data
         public SearchResultCollection GetUsersFromGroup ( string groupGuid )
         {
             DirectorySearcher searcher = this.CreateSearcher ();
-            SearchResultCollection results = null;
 
             try
             {
@@ -240,7 +235,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 this.Close ();
             }
 
-            return results;
+            return null;
         }
 
 
@@ -527,9 +522,7 @@ namespace Melravia.PureAccess.ADPod.Data
 
             string port = !string.IsNullOrEmpty ( this.localConfigDao.LocalConfig.ADPort ) ? ":" + this.localConfigDao.LocalConfig.ADPort : string.Empty;
 
-            PrincipalContext directory = new PrincipalContext ( ContextType.Domain, addresses [ 0 ] + port, this.localConfigDao.LocalConfig.ADUsername, this.localConfigDao.LocalConfig.ADPassword );
-
-            return directory;
+            return new PrincipalContext ( ContextType.Domain, addresses [ 0 ] + port, this.localConfigDao.LocalConfig.ADUsername, this.localConfigDao.LocalConfig.ADPassword );
         }
 
         /// <summary>
@@ -585,10 +578,8 @@ namespace Melravia.PureAccess.ADPod.Data
 
             string port = !string.IsNullOrEmpty ( this.localConfigDao.LocalConfig.ADPort ) ? ":" + this.localConfigDao.LocalConfig.ADPort : string.Empty;
 
-            DirectoryContext schemaConnection = new DirectoryContext ( DirectoryContextType.DirectoryServer , addresses [ 0 ] + port ,
+            return new DirectoryContext ( DirectoryContextType.DirectoryServer , addresses [ 0 ] + port ,
                 this.localConfigDao.LocalConfig.ADUsername , this.localConfigDao.LocalConfig.ADPassword );
-
-            return schemaConnection;
         }
 
         /// <summary>
