@@ -37,7 +37,7 @@ namespace Melravia.PureAccess.ADPod.Service.Translation
                     CommonName = searchResult.Properties["cn"][0].ToString(),
                     DistinguishedName = searchResult.Properties["distinguishedName"][0].ToString(),
                     Name = searchResult.Properties["name"][0].ToString(),
-                    GUID = new Guid((Byte[])(searchResult.Properties["objectGUID"][0]))
+                    GUID = new Guid((Byte[])searchResult.Properties["objectGUID"][0])
                 };
 
                 //Add to return list
@@ -68,8 +68,8 @@ namespace Melravia.PureAccess.ADPod.Service.Translation
                 {
                     CommonName = searchResult.Name.ToString(),
                     DistinguishedName = searchResult.DistinguishedName.ToString(),
-                    Name = String.IsNullOrEmpty(searchResult.DisplayName) ? searchResult.Name : searchResult.DisplayName.ToString(),
-                    GUID = (Guid)(searchResult.Guid)
+                    Name = String.IsNullOrEmpty(searchResult.DisplayName) ? searchResult.Name : searchResult.DisplayName,
+                    GUID = (Guid)searchResult.Guid
                 };
 
                 //Add to return list
